@@ -33,7 +33,7 @@ namespace InkTogether {
         /// are affected. The scale is floored at 0.01 so a zero-scaled prefab cannot divide by
         /// zero.
         /// </summary>
-        static void NormalizeFixedRope(Rope __instance){ var p=__instance.photonView.InstantiationData; if(p==null||p.Length<2||p[0] as string!="ink1.fixed"||__instance.GetComponent<CandyRopeConfigured>()!=null)return; __instance.gameObject.AddComponent<CandyRopeConfigured>(); var rope=__instance; float scale=Mathf.Max(0.01f,rope.ropeSegmentPrefab.transform.localScale.y); ConfigurableJoint joint=rope.ropeSegmentPrefab.GetComponent<ConfigurableJoint>(); rope.spacing=1.3f/scale-Mathf.Abs(joint.anchor.y); }
+        internal static void NormalizeFixedRope(Rope __instance){ var p=__instance.photonView.InstantiationData; if(p==null||p.Length<2||p[0] as string!="ink1.fixed"||__instance.GetComponent<CandyRopeConfigured>()!=null)return; __instance.gameObject.AddComponent<CandyRopeConfigured>(); var rope=__instance; float scale=Mathf.Max(0.01f,rope.ropeSegmentPrefab.transform.localScale.y); ConfigurableJoint joint=rope.ropeSegmentPrefab.GetComponent<ConfigurableJoint>(); rope.spacing=1.3f/scale-Mathf.Abs(joint.anchor.y); }
         /// <summary>
         /// Only ropes already marked by NormalizeFixedRope are touched. The work is redone only
         /// when SegmentCount differs from the count recorded last time, so a rope that gains
