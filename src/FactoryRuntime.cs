@@ -351,7 +351,7 @@ namespace InkTogether {
         /// The earliest pending deadline wins. The first pass waits 2.5 seconds and later passes
         /// wait 1.5 seconds.
         /// </summary>
-        internal static void RequestDeclutter(){if(instance==null)return;float due=Time.unscaledTime+(declutterPasses>0?1.5f:2.5f);if(declutterAt<0||due<declutterAt)declutterAt=due;}
+        internal static void RequestDeclutter(){if(instance==null||declutterPasses>=4)return;float due=Time.unscaledTime+(declutterPasses>0?1.5f:2.5f);if(declutterAt<0||due<declutterAt)declutterAt=due;}
         internal static void RunDeclutter(){if(declutterAt>0&&Time.unscaledTime>=declutterAt){declutterAt=-1;Declutter();}}
         internal static void ResetDeclutter(){declutterAt=-1;declutterPasses=0;}
     }
