@@ -45,7 +45,7 @@ public static class Host
         RuntimeGenerator.Unload();
         Run(frames);
         PhotonNetwork.LeaveRoom();
-        Run(1);
+        Run(frames);
     }
 }
 

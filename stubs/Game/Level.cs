@@ -61,6 +61,9 @@ public static class Level
         grouper.counts = new[] { 60, 50, 30 };
         grouper.min = new(-145, -430);
         grouper.max = new(105, 190);
+        // Palms planted by hand by the beach path, the east station, the car road and the zip line's foot.
+        foreach (var at in new Vector3[] { new(-21.5f, 2.5f, -376), new(43, 20, -284), new(80, 20, -230), new(40, 20, -272) })
+            Object.Instantiate(palm, at, Quaternion.identity, plants).SetActive(true);
 
         GameObject Prefab(string name) { var go = new GameObject(name); go.SetActive(false); return go; }
         var segment = Prefab("RopeSegment");

@@ -142,6 +142,8 @@ public class PresentationTests
         Host.Run(1);
         Assert.Equal("营地\n登记", register.text);
         Assert.Equal(Eye.rotation, register.transform.rotation);
+        // The east sign is within 12 m too, but only the two nearest signs count.
+        Assert.False(Signs[3].gameObject.activeSelf);
         Eye.position = new Vector3(-58, 21, -257);
         Host.Run(1);
         Assert.False(register.gameObject.activeSelf);

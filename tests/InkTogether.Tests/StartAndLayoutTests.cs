@@ -147,8 +147,8 @@ public class StartAndLayoutTests : IDisposable
             Assert.True(NetKeepAlive.Pumped > pumped);
             var rope = Play.Prop("INK1ROPE").GetComponent<CandyFixedRope>();
             Assert.Equal(rope.transform.parent.position.y - Play.Prop("INK1DOCK|c|lower").transform.position.y + .12f + 1.45f, rope.Length, 2);
-            // Copies stood by the walkway before clearing; none is left near the map after it.
-            Assert.True(grown[0] > 0);
+            // Copies stood by each route before clearing; none is left near the map after it.
+            Assert.DoesNotContain(0, grown);
             Assert.All(Regions(), n => Assert.Equal(0, n));
             // The game's random stream has moved on: the map's seed still gives the same vegetation.
             Host.Open();
