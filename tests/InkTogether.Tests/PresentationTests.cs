@@ -273,12 +273,12 @@ public class PresentationTests
         var sky = map.Base.Sky;
         Assert.Equal(200 + other, map.Revision);
         Host.Run(120);
-        Assert.NotEqual(0, Plugin.transform.Cast<Transform>().Count());
+        Assert.NotEmpty(Plugin.transform.Cast<Transform>());
         Assert.NotEmpty(UnityEngine.Object.FindObjectsByType<Rope>(FindObjectsSortMode.None));
         Host.Leave();
         Host.Run(10);
         Assert.Same(sky, map.Base.Sky);
-        Assert.Equal(0, Plugin.transform.Cast<Transform>().Count());
+        Assert.Empty(Plugin.transform.Cast<Transform>());
         Assert.Empty(UnityEngine.Object.FindObjectsByType<Rope>(FindObjectsSortMode.None));
         Host.Start("ink");
         Assert.Equal(200 + DailyPolicy.Slot(DateTimeOffset.UtcNow), RuntimeGenerator.ActiveMap.Revision);
