@@ -138,12 +138,10 @@ namespace UnityEngine
         public bool HasProperty(string key) => props.ContainsKey(key);
         public Color GetColor(string key) => props.TryGetValue(key, out var v) && v is Color c ? c : default;
         public void SetColor(string key, Color value) => props[key] = value;
-        public float GetFloat(string key) => props.TryGetValue(key, out var v) && v is float f ? f : 0f;
         public void SetFloat(string key, float value) => props[key] = value;
         public Texture GetTexture(string key) => props.TryGetValue(key, out var v) ? v as Texture : null;
         public void SetTexture(string key, Texture value) => props[key] = value;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class Texture : Object
@@ -176,7 +174,6 @@ namespace UnityEngine
             pixels = (Color[])colors.Clone();
         }
 
-        public Color[] GetPixels() => (Color[])pixels?.Clone();
         public void Apply() { }
         internal void Resize(int w, int h) { width = w; height = h; pixels = null; }
     }
@@ -268,6 +265,5 @@ namespace UnityEngine
         };
 
         public void RequestCharactersInTexture(string characters, int size = 0) => requested.UnionWith(characters);
-        public bool HasCharacter(char c) => requested.Contains(c);
     }
 }

@@ -167,10 +167,7 @@ public static class Resources
 
 public static class Time
 {
-    public static float time => (float)(World.Frame * (double)EngineLoop.DeltaTime);
-    public static float unscaledTime => time;
-    public static float deltaTime => EngineLoop.DeltaTime;
-    public static float fixedDeltaTime => EngineLoop.DeltaTime;
+    public static float unscaledTime => (float)(World.Frame * (double)EngineLoop.DeltaTime);
     public static int frameCount => World.Frame;
 }
 
@@ -187,7 +184,6 @@ public static class Random
     }
     public static float value => (Next() >> 40) / (float)0xFFFFFF;
     public static float Range(float min, float max) => min + (max - min) * value;
-    public static int Range(int min, int max) => max <= min ? min : min + (int)(Next() % (ulong)(max - min));
 }
 
 public static class Debug
