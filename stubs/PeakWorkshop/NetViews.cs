@@ -6,9 +6,12 @@ namespace PeakMapForge.Net;
 
 public static class NetViews
 {
-    public static void AssignLive(GameObject go)
+    // Returns how many views got an ID.
+    public static int AssignLive(GameObject go)
     {
+        int assigned = 0;
         foreach (PhotonView view in go.GetComponentsInChildren<PhotonView>(true))
-            if (view.ViewID == 0) PhotonNetwork.AllocateViewID(view);
+            if (view.ViewID == 0) { PhotonNetwork.AllocateViewID(view); assigned++; }
+        return assigned;
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for the workshop's runtime generator: builds a loaded map into the scene under "PeakMapForge".
-using Photon.Pun;
 using PeakMapForge.Build;
 using PeakMapForge.Format;
 using PeakMapForge.Net;
@@ -25,15 +24,13 @@ public static class RuntimeGenerator
             ActiveMap = map;
             NpcManager.Instance = new NpcManager();
             root = new GameObject("PeakMapForge");
-            int props = 0, views = 0;
+            int props = 0;
             if (map.Props != null)
                 foreach (PropSpec spec in map.Props)
                     if (PropPlacer.Place(spec) != null) props++;
             PropGrouper[] groupers = Object.FindObjectsByType<PropGrouper>(FindObjectsSortMode.None);
             foreach (PropGrouper grouper in groupers) grouper.RunImmediatelySimple();
-            foreach (PhotonView view in root.GetComponentsInChildren<PhotonView>(true))
-                if (view.ViewID == 0) views++;
-            NetViews.AssignLive(root);
+            int views = NetViews.AssignLive(root);
             WorkshopPlugin.Log?.LogInfo($"Workshop: built {map.Id}: {props} props, {groupers.Length} prop groupers, {views} view IDs");
             return root;
         }

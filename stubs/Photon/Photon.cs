@@ -76,14 +76,13 @@ namespace Photon.Pun
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            foreach (var behaviour in GetComponentsInChildren<MonoBehaviour>(true))
-                if (behaviour.gameObject == gameObject)
-                    for (var t = behaviour.GetType(); t != null; t = t.BaseType)
-                        if (t.GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly) is MethodInfo m)
-                        {
-                            m.Invoke(behaviour, parameters);
-                            break;
-                        }
+            foreach (var behaviour in gameObject.GetComponents<MonoBehaviour>())
+                for (var t = behaviour.GetType(); t != null; t = t.BaseType)
+                    if (t.GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly) is MethodInfo m)
+                    {
+                        m.Invoke(behaviour, parameters);
+                        break;
+                    }
         }
     }
 

@@ -97,6 +97,7 @@ public partial class GameObject : Object
 
     public T GetComponent<T>() { foreach (var c in components) if (c is T t) return t; return default; }
     public Component GetComponent(Type type) { foreach (var c in components) if (type.IsInstanceOfType(c)) return c; return null; }
+    public T[] GetComponents<T>() { var list = new List<T>(); foreach (var c in components) if (c is T t) list.Add(t); return list.ToArray(); }
 
     public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive) is { Length: > 0 } a ? a[0] : default;
     public T[] GetComponentsInChildren<T>(bool includeInactive = false)
