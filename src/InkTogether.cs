@@ -106,7 +106,7 @@ namespace InkTogether {
                 // Only a newer shared start time restarts the ride; old
                 // timestamps never restart a seat that has already fallen.
                 if (s > localStart + .1) { localStart = s; endAt = -1; released = false; }
-                start = s;
+                start = localStart;
             }
             // No ride has started yet, so the handle stays where it is.
             if (start < 0) return;

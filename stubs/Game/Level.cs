@@ -49,12 +49,12 @@ public static class Level
 
         var plants = new GameObject("Vegetation").transform;
         plants.SetParent(map, false);
+        // The vegetation templates are prefabs, inactive at the root, not pieces of the level.
         var palm = new GameObject("PalmTree");
-        palm.transform.SetParent(plants, false);
         Box("Trunk", palm.transform, new(0, 3, 0), new(.6f, 6, .6f), null, mapLayer);
         Object.Destroy(Box("Leaves", palm.transform, new(0, 6.5f, 0), new(5, .8f, 5), leaf, mapLayer).GetComponent<Collider>());
-        var bush = Box("Bush", plants, new(0, .8f, 0), new(2, 1.6f, 2), leaf, mapLayer);
-        var urch = Box("Urch", plants, new(0, .4f, 0), new(.8f, .8f, .8f), null, mapLayer);
+        var bush = Box("Bush", null, new(0, .8f, 0), new(2, 1.6f, 2), leaf, mapLayer);
+        var urch = Box("Urch", null, new(0, .4f, 0), new(.8f, .8f, .8f), null, mapLayer);
         foreach (var t in new[] { palm, bush, urch }) t.SetActive(false);
         var grouper = plants.gameObject.AddComponent<PropGrouper>();
         grouper.templates = new[] { palm, bush, urch };

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using PeakMapForge.Build;
+using PeakMapForge.Format;
 using PeakMapForge.Generation;
 using Photon.Pun;
 using UnityEngine;
@@ -16,6 +17,7 @@ namespace InkTogether.Tests;
 public class PresentationTests
 {
     static GameObject By(string arg) => Host.Root.GetComponentsInChildren<PropInteraction>(true).First(p => p.Arg == arg).gameObject;
+    static GameObject Named(string name) => Host.Root.GetComponentsInChildren<PropInteraction>(true).Single(p => p.Name == name).gameObject;
     static FactoryRuntime Plugin => Host.Plugins.OfType<FactoryRuntime>().Single();
     static Transform Eye => Camera.main.transform;
     static Renderer R(string name) => GameObject.Find(name).GetComponent<Renderer>();
@@ -24,14 +26,24 @@ public class PresentationTests
     static float Flat(Vector3 a, Vector3 b) => Vector2.Distance(new Vector2(a.x, a.z), new Vector2(b.x, b.z));
 
     [Fact]
-    public void NightSettingSwitchesSkyBulbsAndNearestLanternLights()
+    public void NightSettingSeedsTheFlagAndSundialAndMoonDiskSwitchSkyBulbsAndNearestLanternLights()
     {
         Play.Map(20, config: "[景观]\n初始时段 = Night\n");
         Assert.True(Play.Flag("ink_night"));
-        Assert.Equal("#152329", RuntimeGenerator.ActiveMap.Base.Sky.Top);
         GameObject lamp = By("ink_fireworks"), car = By("ink_seal_2");
-        Assert.Equal(new Color(1.05f, .92f, .68f), lamp.GetComponent<Renderer>().sharedMaterial.color);
         static Light Bulb(GameObject g) => g.GetComponentInChildren<Light>(true);
+        var day = lamp.GetComponent<Renderer>().sharedMaterials;
+        Play.Use(Named("日晷"));
+        Host.Run(20);
+        // The master seeds the flag once: the sundial's day stays.
+        Assert.False(Play.Flag("ink_night"));
+        Assert.Equal("#BBC6BA", RuntimeGenerator.ActiveMap.Base.Sky.Top);
+        Assert.NotEqual(day, lamp.GetComponent<Renderer>().sharedMaterials);
+        Assert.False(Bulb(lamp).enabled);
+        Play.Use(Named("月盘"));
+        Host.Run(10);
+        Assert.Equal("#152329", RuntimeGenerator.ActiveMap.Base.Sky.Top);
+        Assert.Equal(new Color(1.05f, .92f, .68f), lamp.GetComponent<Renderer>().sharedMaterial.color);
         Assert.True(Bulb(lamp).enabled);
         Assert.False(Bulb(car).enabled);
         Eye.position = car.transform.position + new Vector3(0, 3, 10);
@@ -103,8 +115,15 @@ public class PresentationTests
         Color leaf = bush.sharedMaterial.GetColor("_BaseColor");
         float lum = .25f * .299f + .55f * .587f + .2f * .114f;
         Assert.Equal(new Color(lum * .9f, lum * .94f, lum * .86f), leaf);
+        // A rebuild clones the level's plants anew while the map is themed, then redraws the theme.
+        static bool Broken() => Resources.FindObjectsOfTypeAll<Renderer>().Any(r => r.sharedMaterials.Any(m => m == null));
+        Host.Build();
+        Host.Run(10);
+        Assert.False(Broken());
+        bush = R("Bush(Clone)");
         Host.Leave();
         Assert.Equal(before, rocks.Select(n => R(n).sharedMaterial).Append(bush.sharedMaterial));
+        Assert.False(Broken());
     }
 
     [Fact]
@@ -251,14 +270,20 @@ public class PresentationTests
     }
 
     [Fact]
-    public void DeclutterStopsAfter4Passes()
+    public void DeclutterCountsOnlyPassesThatChangeSomething()
     {
         var log = Play.Map(5);
         var pine = Play.Props("INK1GROUND|decor").First(g => g.name.Contains("ink_pine"));
         pine.transform.position += Vector3.up * 40;
         Host.Run(600);
-        Assert.Contains("(pass 4)", log.ToString());
-        Assert.DoesNotContain("(pass 5)", log.ToString());
+        Assert.False(pine.activeSelf);
+        // A summit building placed later takes its flanking lamp along, 0.82 m above the ground.
+        PropPlacer.Place(new PropSpec { Group = "INK1GROUND|building", Pos = new[] { 10f, 300, 160 } });
+        var lamp = PropPlacer.Place(new PropSpec { Group = "INK1LAMP|ground", Pos = new[] { 15f, 300, 155 } });
+        Host.Run(600);
+        Assert.Equal(300.04f, lamp.transform.position.y, 3);
+        Assert.Contains("(pass 2)", log.ToString());
+        Assert.DoesNotContain("(pass 3)", log.ToString());
     }
 
     [Fact]

@@ -55,7 +55,7 @@ public class RideAndGroundTests
 
     // A guest's handle follows the master's start time from the room; a guest spawns no rope.
     [Fact]
-    public void GuestFollowsTheRoomsZipStartAndSpawnsNoRope()
+    public void GuestFollowsTheRoomsZipStartRidesFromItsOwnGrabAndSpawnsNoRope()
     {
         Play.Map(40, "peaks", guest: true);
         Assert.Null(RopeOf(Play.Prop("INK1ROPE")));
@@ -74,6 +74,11 @@ public class RideAndGroundTests
         Near(Vector3.Lerp(End, Begin, .5f), h.transform.position, 1.5f);
         RunTo(27);
         Near(Begin, h.transform.position);
+        // The room still holds that ride's start: a guest grabbing now rides from its own grab.
+        Play.Use(h.gameObject);
+        Host.Run(2);
+        Assert.Same(h, Host.Player.data.currentClimbHandle);
+        Near(Begin, h.transform.position, .5f);
     }
 
     [Fact]
