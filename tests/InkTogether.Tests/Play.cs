@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using InkTogether;
+using PeakMapForge.Build;
+using PeakMapForge.Format;
 using PeakMapForge.Npc;
 using UnityEngine;
 
@@ -30,6 +32,10 @@ static class Play
         Host.Root.GetComponentsInChildren<InkPropTag>(true).Where(t => t.Group.StartsWith(group, StringComparison.Ordinal)).Select(t => t.gameObject);
 
     public static GameObject Prop(string group) => Props(group).First();
+
+    // The workshop places one more prop, after the build.
+    public static GameObject Place(string group, float x, float y, float z, string model = null) =>
+        PropPlacer.Place(new PropSpec { Model = model, Group = group, Pos = new[] { x, y, z } });
 
     // The player uses a prop's interaction.
     public static void Use(GameObject prop) => prop.GetComponent<IInteractible>().Interact(Host.Player);

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using PeakMapForge.Build;
-using PeakMapForge.Format;
 using PeakMapForge.Generation;
 using Photon.Pun;
 using UnityEngine;
@@ -32,13 +31,13 @@ public class PresentationTests
         Assert.True(Play.Flag("ink_night"));
         GameObject lamp = By("ink_fireworks"), car = By("ink_seal_2");
         static Light Bulb(GameObject g) => g.GetComponentInChildren<Light>(true);
-        var day = lamp.GetComponent<Renderer>().sharedMaterials;
+        var night = lamp.GetComponent<Renderer>().sharedMaterials;
         Play.Use(Named("日晷"));
         Host.Run(20);
         // The master seeds the flag once: the sundial's day stays.
         Assert.False(Play.Flag("ink_night"));
         Assert.Equal("#BBC6BA", RuntimeGenerator.ActiveMap.Base.Sky.Top);
-        Assert.NotEqual(day, lamp.GetComponent<Renderer>().sharedMaterials);
+        Assert.NotEqual(night, lamp.GetComponent<Renderer>().sharedMaterials);
         Assert.False(Bulb(lamp).enabled);
         Play.Use(Named("月盘"));
         Host.Run(10);
@@ -278,8 +277,8 @@ public class PresentationTests
         Host.Run(600);
         Assert.False(pine.activeSelf);
         // A summit building placed later takes its flanking lamp along, 0.82 m above the ground.
-        PropPlacer.Place(new PropSpec { Group = "INK1GROUND|building", Pos = new[] { 10f, 300, 160 } });
-        var lamp = PropPlacer.Place(new PropSpec { Group = "INK1LAMP|ground", Pos = new[] { 15f, 300, 155 } });
+        Play.Place("INK1GROUND|building", 10, 300, 160);
+        var lamp = Play.Place("INK1LAMP|ground", 15, 300, 155);
         Host.Run(600);
         Assert.Equal(300.04f, lamp.transform.position.y, 3);
         Assert.Contains("(pass 2)", log.ToString());

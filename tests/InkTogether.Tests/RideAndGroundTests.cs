@@ -19,9 +19,6 @@ public class RideAndGroundTests
 
     static Rope RopeOf(GameObject anchor) => anchor.GetComponentInChildren<Rope>();
 
-    static GameObject Place(string group, float x, float y, float z, string model = null) =>
-        PropPlacer.Place(new PropSpec { Model = model, Group = group, Pos = new[] { x, y, z } });
-
     [Fact]
     public void ZipHandleRidesTheSaggingLineLetsGoAndReturns()
     {
@@ -103,7 +100,7 @@ public class RideAndGroundTests
     public void RopeSegmentsAreClampedAndTheRopeGoesWithItsAnchor()
     {
         Play.Map(0);
-        GameObject shortA = Place("INK1ROPE|s|2", -20, 100, -30), longA = Place("INK1ROPE|l|60", -30, 100, -30);
+        GameObject shortA = Play.Place("INK1ROPE|s|2", -20, 100, -30), longA = Play.Place("INK1ROPE|l|60", -30, 100, -30);
         Host.Run(50);
         Rope shortR = RopeOf(shortA), longR = RopeOf(longA);
         Assert.Equal(3f, shortR.Segments);
@@ -168,7 +165,7 @@ public class RideAndGroundTests
     public void ObjectsSettleAndBuildingsStandOnAClearFootprint()
     {
         Play.Map(0);
-        PropPlacer.Place(new PropSpec { Model = "crate", Pos = new[] { -60f, 20.5f, -220 } });
+        Play.Place(null, -60, 20.5f, -220, "crate");
         var bush = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).First(t => t.name == "Bush(Clone)");
         bush.position = new Vector3(-64, 20, -224);
         Host.Run(600);
@@ -202,7 +199,7 @@ public class RideAndGroundTests
         var hall = Play.Props("INK1GROUND|building").Single(b => b.name.Contains("summit_hall"));
         Assert.True(hall.GetComponent<InkGrounded>().Fitted);
         var p = hall.transform.position;
-        var twin = Place("INK1GROUND|building", p.x, p.y, p.z, "summit_hall");
+        var twin = Play.Place("INK1GROUND|building", p.x, p.y, p.z, "summit_hall");
         Host.Run(30);
         Assert.False(twin.activeSelf);
         Assert.False(twin.GetComponent<InkGrounded>().Fitted);

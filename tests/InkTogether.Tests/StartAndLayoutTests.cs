@@ -172,7 +172,7 @@ public class StartAndLayoutTests : IDisposable
         Assert.True(Has<InkGrounded>("INK1LAMP|ground") && Has<InkGrounded>("INKSEAL|ground"));
         Assert.All(Play.Props("INK1GROUND|"), p => Assert.Equal(p.GetComponent<InkPropTag>().Group.EndsWith("building"), p.GetComponent<InkGrounded>().Building));
         Assert.All(Play.Props("INK1DEVICE|"), p => Assert.NotNull(p.transform.parent.GetComponent<InkGrounded>()));
-        var late = PropPlacer.Place(new PropSpec { Group = "INK1ROPE|late|12", Pos = new float[] { 5, 40, -200 } });
+        var late = Play.Place("INK1ROPE|late|12", 5, 40, -200);
         Assert.NotEqual(0, late.GetComponent<PhotonView>().ViewID);
     }
 
