@@ -14,6 +14,8 @@ public sealed class InkGrounded : MonoBehaviour
     public bool Building;
     public bool Fitted;
     private readonly List<Material> foundationMaterials = new();
+    // The building whose footprint search is running; other buildings wait until it has settled.
+    private static InkGrounded fitting;
 
     // Highest native ground hit below the ceiling, ignoring generated map pieces.
     private static RaycastHit? NativeGround(Vector3 point, float ceiling)
@@ -74,7 +76,8 @@ public sealed class InkGrounded : MonoBehaviour
         yield return null;
         // All ink layouts mutate the same mounted scene. Serialize them so each
         // pass sees the landscape produced by its predecessors.
-        while (FactoryRuntime.LandscapeBuilding) yield return null;
+        while (FactoryRuntime.LandscapeBuilding || Building && fitting != null) yield return null;
+        if (Building) fitting = this;
         Vector3 authored = transform.position;
         Vector3 p = transform.position;
         RaycastHit? best = null;
@@ -214,8 +217,7 @@ public sealed class InkGrounded : MonoBehaviour
                 foreach (float sz in new[] { -3.4f, 3.4f })
                 {
                     var local = transform.TransformPoint(new Vector3(sx, 0.15f, sz));
-                    // If nothing is hit, the pier defaults to 8 m deep.
-                    float ground = local.y - 8f;
+                    float ground = float.NegativeInfinity;
                     foreach (var hit in Physics.RaycastAll(local, Vector3.down, 20f,
                                  LayerMask.GetMask("Map", "Terrain"), QueryTriggerInteraction.Ignore))
                     {
@@ -224,6 +226,8 @@ public sealed class InkGrounded : MonoBehaviour
                             if (parent.name == "PeakMapForge") { mine = true; break; }
                         if (!mine) ground = Mathf.Max(ground, hit.point.y);
                     }
+                    // If nothing is hit, the pier defaults to 8 m deep.
+                    if (float.IsNegativeInfinity(ground)) ground = local.y - 8f;
                     // A minimum of 0.2 keeps a visible sliver when the corner already touches
                     // ground.
                     float height = Mathf.Max(0.2f, local.y - ground);
@@ -248,6 +252,13 @@ public sealed class InkGrounded : MonoBehaviour
         // Forces the moved colliders into physics now, so later layouts' raycasts see this
         // building.
         Physics.SyncTransforms();
+        if (fitting == this) fitting = null;
+    }
+
+    // A building hidden or destroyed during its search ends it, so the next one may start.
+    private void OnDisable()
+    {
+        if (fitting == this) fitting = null;
     }
 
     private void OnDestroy()

@@ -133,7 +133,7 @@ namespace InkTogether {
         /// Registration happens on enable but removal only on destroy, so a disabled lamp stays in
         /// All.
         /// </summary>
-        void OnEnable() => All.Add(this);
+        void OnEnable() { if (!All.Contains(this)) All.Add(this); }
         void Start() {
             var shader = Shader.Find("Universal Render Pipeline/Unlit") ??
                          Shader.Find("Unlit/Color") ?? Shader.Find("Sprites/Default");

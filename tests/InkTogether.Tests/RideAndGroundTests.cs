@@ -160,18 +160,22 @@ public class RideAndGroundTests
     }
 
     // A crate the workshop placed on the low building's spot: the building moves to the nearest
-    // clear, level footprint and takes its flanking lamp along.
+    // clear, level footprint and takes its flanking lamp along. Two buildings placed on one spot
+    // search in turn and stand apart.
     [Fact]
     public void ObjectsSettleAndBuildingsStandOnAClearFootprint()
     {
         Play.Map(0);
         Play.Place(null, -60, 20.5f, -220, "crate");
+        GameObject one = Play.Place("INK1GROUND|building", 8, 300, 160), two = Play.Place("INK1GROUND|building", 8, 300, 160);
         var bush = Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).First(t => t.name == "Bush(Clone)");
         bush.position = new Vector3(-64, 20, -224);
         Host.Run(600);
         Assert.Equal(300.04f, Play.Prop("INKSEAL").transform.position.y, 3);
+        Assert.True(one.activeSelf && two.activeSelf);
+        Assert.True((one.transform.position - two.transform.position).magnitude >= 2, "apart");
         var low = Play.Props("INK1GROUND|building").First(b => b.transform.position.y < 260);
-        var hall = Play.Props("INK1GROUND|building").Single(b => b != low).transform;
+        var hall = Play.Props("INK1GROUND|building").Single(b => b.name.Contains("summit_hall")).transform;
         var g = low.GetComponent<InkGrounded>();
         Assert.True(g.Fitted);
         Assert.Equal(.65f, low.transform.localScale.x, 3);
@@ -195,7 +199,7 @@ public class RideAndGroundTests
     [Fact]
     public void BuildingWithoutAClearFootprintIsHidden()
     {
-        var log = Play.Map(40);
+        var log = Play.Map(500);   // the hall searches after the low building
         var hall = Play.Props("INK1GROUND|building").Single(b => b.name.Contains("summit_hall"));
         Assert.True(hall.GetComponent<InkGrounded>().Fitted);
         var p = hall.transform.position;
