@@ -77,7 +77,7 @@ namespace InkTogether {
         /// The layout a room has already advertised, or null when there is no room, the key is
         /// missing, the value is not an int, or it lies outside 0..15.
         /// </summary>
-        static int? Advertised(){Room r=PhotonNetwork.CurrentRoom;return r!=null&&r.CustomProperties.TryGetValue("ink.layout",out object v)&&v is int i&&i>=0&&i<16?i:null;}
+        static int? Advertised(){Room r=PhotonNetwork.CurrentRoom;return r!=null&&r.CustomProperties.TryGetValue("ink.layout",out object v)&&v is int i&&i>=0&&i<DailyPolicy.Variants?i:null;}
         /// <summary>
         /// This prefix runs before the loader reads the file. It only reacts when the path is the
         /// bundled map folder or its map.json. A non-master client in a room returns without
@@ -122,7 +122,7 @@ namespace InkTogether {
             // ink.layout is present, Advertised() is non-null and this returns early. The slot is
             // the map Revision minus 200. For example, Revision 203 gives slot 3. Values outside
             // 0..15 are not published, which matches the range Advertised() accepts.
-            if(!PhotonNetwork.IsMasterClient||Advertised()!=null)return;object rev=AccessTools.Field(m.GetType(),"Revision")?.GetValue(m);int slot=rev is int r?r-200:-1;if(slot<0||slot>=16)return;Room r2=PhotonNetwork.CurrentRoom;r2.SetCustomProperties(new Hashtable{["ink.layout"]=slot,["ink.version"]=1,["ink.day"]=DailyPolicy.Day(DateTimeOffset.UtcNow)});
+            if(!PhotonNetwork.IsMasterClient||Advertised()!=null)return;object rev=AccessTools.Field(m.GetType(),"Revision")?.GetValue(m);int slot=rev is int r?r-200:-1;if(slot<0||slot>=DailyPolicy.Variants)return;Room r2=PhotonNetwork.CurrentRoom;r2.SetCustomProperties(new Hashtable{["ink.layout"]=slot,["ink.version"]=1,["ink.day"]=DailyPolicy.Day(DateTimeOffset.UtcNow)});
         }
         /// <summary>
         /// A route sign group has the form INK1|colour|condition|text, split into at most 4 parts
