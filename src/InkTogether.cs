@@ -178,7 +178,7 @@ namespace InkTogether {
             // One node per 1.3 units, plus one, clamped to 3..40. For example, Length 10 gives
             // floor(7.69)+1=8.
             spawned.Segments = Mathf.Clamp(Mathf.Floor(Length / nodeSpacing) + 1f, 3f, 40f);
-            ((MonoBehaviourPun)spawned).photonView.RPC("AttachToAnchor_Rpc", RpcTarget.AllBuffered, view, spawned.Segments);
+            spawned.photonView.RPC("AttachToAnchor_Rpc", RpcTarget.AllBuffered, view, spawned.Segments);
         }
         void OnDestroy() {
             // Only the master owns the network rope, so only it may destroy it.
