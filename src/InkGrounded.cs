@@ -43,7 +43,7 @@ public sealed class InkGrounded : MonoBehaviour
     }
 
     // The footprint must keep clear of zip lines and of any collider except cloned vegetation.
-    private bool ClearBuilding(Vector3 p, float radius, float height, CandyZipHandle[] zips)
+    private bool FootprintClear(Vector3 p, float radius, float height, CandyZipHandle[] zips)
     {
         var half = new Vector3(radius, height * 0.5f, radius);
         var center = p + Vector3.up * (height * 0.5f + 0.25f);
@@ -56,17 +56,17 @@ public sealed class InkGrounded : MonoBehaviour
         {
             // The building's own colliders always overlap its footprint and are ignored.
             if (hit.transform.IsChildOf(transform)) continue;
-            bool mine = false, evergreenClone = false;
+            bool mine = false, vegetationClone = false;
             for (var parent = hit.transform; parent != null; parent = parent.parent)
             {
                 if (parent.name == "PeakMapForge") { mine = true; break; }
                 var lower = parent.name.ToLowerInvariant();
                 if (lower.Contains("(clone)") && (lower.Contains("palm") || lower.Contains("tree")
-                        || lower.Contains("bush") || lower.Contains("urch"))) evergreenClone = true;
+                        || lower.Contains("bush") || lower.Contains("urch"))) vegetationClone = true;
             }
             // Only cloned vegetation may overlap, since it can be cleared later. Any other
             // collider, including generated pieces, blocks the spot.
-            if (mine || !evergreenClone) return false;
+            if (mine || !vegetationClone) return false;
         }
         return true;
     }
@@ -136,7 +136,7 @@ public sealed class InkGrounded : MonoBehaviour
                     // The building sits on the highest sample, so no corner sinks into the ground.
                     // The piers later fill the gaps under the lower corners.
                     candidate.y = high + (summit ? 0.32f : 0.10f);
-                    if (!ClearBuilding(candidate, radius, height, zips)) continue;
+                    if (!FootprintClear(candidate, radius, height, zips)) continue;
                     // Prefer level ground near the authored height and position.
                     float score = spread * 2f + Mathf.Abs(high - authored.y) * 0.6f
                         + Mathf.Sqrt(dx * dx + dz * dz) * 1.2f;

@@ -88,10 +88,10 @@ namespace InkTogether {
                 PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [Key] = PhotonNetwork.Time });
                 // Resolved by reflection, so the flag is set only when that optional assembly is
                 // loaded; otherwise nothing happens.
-                var ns = Type.GetType("PeakMapForge.Npc.NpcManager, PeakWorkshop");
-                var im = AccessTools.Property(ns, "Instance")?.GetValue(null);
-                if (im != null)
-                    AccessTools.Method(im.GetType(), "SetFlag", new[] { typeof(string), typeof(bool) })?.Invoke(im, new object[] { "zip_used", true });
+                var npcType = Type.GetType("PeakMapForge.Npc.NpcManager, PeakWorkshop");
+                var manager = AccessTools.Property(npcType, "Instance")?.GetValue(null);
+                if (manager != null)
+                    AccessTools.Method(manager.GetType(), "SetFlag", new[] { typeof(string), typeof(bool) })?.Invoke(manager, new object[] { "zip_used", true });
             }
         }
         public void StopRide() {

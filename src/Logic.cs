@@ -146,10 +146,10 @@ namespace InkTogether {
                               src.HasProperty("_Color") ? src.color : Color.white;
                     // A slot counts as a bulb if its name has that tag, if it is a warm pale
                     // colour, or, for strings, if any channel is bright.
-                    bool pale = src.name.IndexOf("E8DAB5", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    bool bulb = src.name.IndexOf("E8DAB5", StringComparison.OrdinalIgnoreCase) >= 0 ||
                                 (col.r > .8f && col.g > .55f && col.b < .6f) ||
                                 (StringLights && col.maxColorComponent > .5f);
-                    if (!pale) continue;
+                    if (!bulb) continue;
                     // String bulbs keep their hue boosted by 35%; lanterns all get one warm
                     // colour.
                     var glow = StringLights ? col * 1.35f : new Color(1.05f, .92f, .68f);
