@@ -1,14 +1,8 @@
 using Photon.Pun;
-using Photon.Realtime;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
-using System.Collections;
-using System.Security.Cryptography;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using BepInEx;
-using BepInEx.Configuration;
 using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace InkTogether {
