@@ -11,7 +11,7 @@ public static class Level
     {
         SceneManager.LoadScene("WilIsland");
         var map = new GameObject("Map").transform;
-        int mapLayer = LayerMask.NameToLayer("Map"), terrain = LayerMask.NameToLayer("Terrain");
+        int mapLayer = LayerMask.NameToLayer("Map"), terrainLayer = LayerMask.NameToLayer("Terrain");
         var rock = new Material(Shader.Find("W/Peak_Rock")) { name = "Peak rock" };
         rock.SetColor("_Tint", new Color(.55f, .5f, .42f));
         rock.SetColor("_TopColor", new Color(.42f, .55f, .3f));
@@ -33,9 +33,9 @@ public static class Level
             return go;
         }
 
-        Box("Beach Ground", map, new(-20, 0, -360), new(250, 5, 140), sand, terrain);
-        Box("Meadow Rock", map, new(-20, 5, -220), new(250, 30, 140), rock, terrain);
-        Box("Cliff Foot Terrain", map, new(-20, 34.5f, -105), new(250, 69, 90), rock, terrain);
+        Box("Beach Ground", map, new(-20, 0, -360), new(250, 5, 140), sand, terrainLayer);
+        Box("Meadow Rock", map, new(-20, 5, -220), new(250, 30, 140), rock, terrainLayer);
+        Box("Cliff Foot Terrain", map, new(-20, 34.5f, -105), new(250, 69, 90), rock, terrainLayer);
         Box("Cliff Top Rock", map, new(-20, 50, -10), new(250, 100, 100), rock, mapLayer);
         Box("Ridge Wall", map, new(-20, 90, 100), new(250, 180, 120), rock, mapLayer);
         Box("Summit Rock", map, new(0, 240, 170), new(40, 120, 40), rock, mapLayer);
@@ -67,8 +67,7 @@ public static class Level
 
         GameObject Prefab(string name) { var go = new GameObject(name); go.SetActive(false); return go; }
         var segment = Prefab("RopeSegment");
-        var capsule = segment.AddComponent<CapsuleCollider>();
-        capsule.height = 1;
+        segment.AddComponent<CapsuleCollider>().height = 1;
         segment.AddComponent<ConfigurableJoint>();
         foreach (bool anti in new[] { false, true })
         {

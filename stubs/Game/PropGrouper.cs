@@ -27,7 +27,7 @@ public class PropGrouper : MonoBehaviour
         foreach (var old in made) if (old != null) Destroy(old);
         made.Clear();
         slice.Restart();
-        var ground = transform.parent;
+        var levelRoot = transform.parent;
         for (int k = 0; k < templates.Length; k++)
             for (int i = 0; i < counts[k]; i++)
             {
@@ -36,7 +36,7 @@ public class PropGrouper : MonoBehaviour
                 RaycastHit? top = null;
                 foreach (var hit in Physics.RaycastAll(p, Vector3.down, 2000f, LayerMask.GetMask("Map", "Terrain"),
                              QueryTriggerInteraction.Ignore))
-                    if (hit.transform.parent == ground && (top == null || hit.point.y > top.Value.point.y)) top = hit;
+                    if (hit.transform.parent == levelRoot && (top == null || hit.point.y > top.Value.point.y)) top = hit;
                 if (top == null || top.Value.point.y < 1.5f || top.Value.normal.y < 0.7f) continue;
                 var copy = Instantiate(templates[k], top.Value.point, turn, transform);
                 copy.SetActive(true);

@@ -169,8 +169,8 @@ namespace UnityEngine
                 col.WorldBox(out var c, out var r, out var h);
                 float gx = Math.Abs(c.x - center.x), gy = Math.Abs(c.y - center.y), gz = Math.Abs(c.z - center.z), reach = h.magnitude;
                 if (gx > e.x + reach || gy > e.y + reach || gz > e.z + reach) continue;
-                var x = Extents(r, h);
-                if (gx <= x.x + e.x && gy <= x.y + e.y && gz <= x.z + e.z) found.Add(col);
+                var boxExtents = Extents(r, h);
+                if (gx <= boxExtents.x + e.x && gy <= boxExtents.y + e.y && gz <= boxExtents.z + e.z) found.Add(col);
             }
             return found.ToArray();
         }
