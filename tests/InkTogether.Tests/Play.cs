@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using InkTogether;
 using PeakMapForge.Build;
 using PeakMapForge.Format;
 using PeakMapForge.Npc;

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace InkTogether.Tests;
 
-// Jobs 12-21: what the player sees and hears on the built map, and what leaving puts back.
+// What the player sees and hears on the built map, and what leaving puts back.
 public class PresentationTests
 {
     static GameObject By(string arg) => Host.Root.GetComponentsInChildren<PropInteraction>(true).First(p => p.Arg == arg).gameObject;
@@ -290,7 +290,7 @@ public class PresentationTests
     {
         File.Delete(Play.ConfigFile);
         Host.Open("ink");
-        int other = (DailyPolicy.Slot(DateTimeOffset.UtcNow) + 1) % 16;
+        int other = (DailyPolicy.Slot(DateTimeOffset.UtcNow) + 1) % DailyPolicy.Variants;
         PhotonNetwork.CurrentRoom.SetCustomProperties(new() { ["ink.layout"] = other });
         Host.Build();
         var map = RuntimeGenerator.ActiveMap;

@@ -1,5 +1,4 @@
 using System.Linq;
-using PeakMapForge.Build;
 using PeakMapForge.Format;
 using PeakMapForge.Generation;
 using Photon.Pun;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using InkTogether;
 using Xunit;
 
 namespace InkTogether.Tests;
@@ -21,7 +20,7 @@ public class DailyPolicyTests
         Assert.Equal(5, DailyPolicy.Slot(after));
         // UTC midnight is not a turn.
         Assert.Equal(DailyPolicy.Slot(after), DailyPolicy.Slot(new DateTimeOffset(2026, 10, 6, 0, 0, 0, TimeSpan.Zero)));
-        Assert.Equal(0, DailyPolicy.Slot(Launch.AddDays(16)));
+        Assert.Equal(0, DailyPolicy.Slot(Launch.AddDays(DailyPolicy.Variants)));
     }
 
     [Fact]
@@ -91,7 +90,7 @@ public class RoomSelectionTests
     {
         var s = new RoomSelection();
         Assert.Null(s.Resolve(Evening, "room", false, null));
-        Assert.Null(s.Resolve(Evening, "room", false, 16));
+        Assert.Null(s.Resolve(Evening, "room", false, DailyPolicy.Variants));
         Assert.Equal(9, s.Resolve(Evening, "room", false, 9));
         Assert.Equal(11, s.Resolve(Evening, "room", true, 11));
         Assert.Equal(11, s.Resolve(NextDay, "room", true, null));

@@ -16,11 +16,11 @@ using Xunit;
 
 namespace InkTogether.Tests;
 
-// Jobs 1-6: plugin start, bundled map listed, daily layout, layout advertised, native generation pass, prop behaviours.
+// Plugin start, bundled map listed, daily layout, layout advertised, native generation pass, prop behaviours.
 public class StartAndLayoutTests : IDisposable
 {
     static readonly string Root = Path.Combine(AppContext.BaseDirectory, "maps", "ink_peaks"), MapFile = Path.Combine(Root, "map.json");
-    static readonly int Today = DailyPolicy.Slot(DateTimeOffset.UtcNow), Other = (Today + 5) % 16;
+    static readonly int Today = DailyPolicy.Slot(DateTimeOffset.UtcNow), Other = (Today + 5) % DailyPolicy.Variants;
     readonly byte[] saved = File.ReadAllBytes(MapFile);
     readonly List<Action> undo = new();
     public void Dispose() { foreach (var a in undo) a(); File.WriteAllBytes(MapFile, saved); }
@@ -87,7 +87,7 @@ public class StartAndLayoutTests : IDisposable
     [Fact]
     public void AnAdvertisedSlotOutsideTheRangeIsIgnoredAndAGuestKeepsItsMap()
     {
-        foreach (object bad in new object[] { 16, -1, "5" })
+        foreach (object bad in new object[] { DailyPolicy.Variants, -1, "5" })
         {
             Install(Other);
             Host.Open("bad " + bad);
